@@ -42,7 +42,7 @@ namespace Chimera
             var list = new List<string>();
             if (options.TryGetValue("apn", out s)) list.Add("AT*NETAPN=" + s + "\r");
             if (options.TryGetValue("user", out s)) list.Add("AT*NETUID=" + s + "\r");
-            if (options.TryGetValue("password", out s)) list.Add("AT*NETPW=" + s + "\r");
+            if (options.TryGetValue("pass", out s)) list.Add("AT*NETPW=" + s + "\r");
             if (options.TryGetValue("dial", out s)) list.Add("ATD#" + s + "\r");
             list.Add("ATS53=P" + Program.APP_PRIMARY_IP + "/" + port.ToString());
             responses = sc.send(list.ToArray());

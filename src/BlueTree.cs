@@ -43,7 +43,7 @@ namespace Chimera
             var list = new List<string>();
             if (options.TryGetValue("apn", out apn) && !string.IsNullOrWhiteSpace(apn)) list.Add("AT+BCPAPN=\"" + apn + "\"\r");
             if (options.TryGetValue("user", out user) 
-                && options.TryGetValue("password", out password) 
+                && options.TryGetValue("pass", out password) 
                 && options.TryGetValue("dial", out dial) && !string.IsNullOrWhiteSpace(user) && !string.IsNullOrWhiteSpace(password) && !string.IsNullOrWhiteSpace(dial))
             {
                 list.Add("AT+BCPNAC=1," + dial + ",\"" + user + "\",\"" + password + "\"");

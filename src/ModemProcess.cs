@@ -84,6 +84,8 @@ namespace Chimera
 #region methods
         public static void _addText(string txt, int numerOfNewlines = 2)
         {
+            // Scrolling the box from the sequence's thread can wait forever under Mono on an X event that the window's thread takes.
+            if (txtStatus.InvokeRequired) { txtStatus.Invoke(new Action(() => _addText(txt, numerOfNewlines))); return; }
             Debug.WriteLine(txt, "ModemProcess._addText");
             txtStatus.AppendText(txt);
             while (numerOfNewlines-- > 0) txtStatus.AppendText(Environment.NewLine);

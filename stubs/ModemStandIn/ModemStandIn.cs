@@ -103,7 +103,7 @@ namespace ModemStandIn
                 { "ATI", "model" }, { "ATI1", "firmware" }, { "ATI3", "imei" }, { "AT*NETPHONE?", "phone" },
                 { "AT*DEVICEID?", "esn" }, { "AT*NETIP??", "ip" },
             };
-            if (query.TryGetValue(cmd, out var key)) return new[] { "", this[key], "", "OK" };
+            if (query.TryGetValue(cmd, out var key)) return new[] { "", "", this[key], "", "OK" };
             var m = Regex.Match(cmd, @"^AT\*NET(APN|UID|PW)=(.*)$");
             if (m.Success) return Set(Ok, m.Groups[1].Value == "APN" ? "apn" : m.Groups[1].Value == "UID" ? "user" : "pass", m.Groups[2].Value);
             if (cmd.StartsWith("ATD#")) return Set(Ok, "dial", cmd.Substring(4));

@@ -61,18 +61,26 @@ namespace Chimera.Tests
         /// <summary>Links /dev/ttyUSB&lt;n&gt; to a pseudo-terminal whose other end runs the command.</summary>
         public static Process SerialPort(string port, string command)
         {
+            File.Delete(port);
             var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} \"{command}\"") { UseShellExecute = false });
             Assert.True(Pump(() => File.Exists(port), 10), "socat made no " + port);
             return socat;
         }
 
-        public static Process Modem(string port, string brand, string log, IEnumerable<string> settings) =>
-            SerialPort(port, $"EXEC:mono {Path.Combine(Bin, "ModemStandIn.exe")} {brand} {log} {string.Join(" ", settings)}");
+        /// <summary>Starts a modem stand-in on the port and waits until it listens (its log begins).</summary>
+        public static Process Modem(string port, string brand, string log, IEnumerable<string> settings)
+        {
+            var socat = SerialPort(port, $"EXEC:mono {Path.Combine(Bin, "ModemStandIn.exe")} {brand} {log} {string.Join(" ", settings)}");
+            Assert.True(Pump(() => File.Exists(log), 20), "the modem stand-in did not start");
+            return socat;
+        }
 
+        /// <summary>Ends the process by its id with SIGTERM, so that socat removes its link.</summary>
         public static void End(Process process)
         {
-            try { if (!process.HasExited) process.Kill(); process.WaitForExit(5000); }
-            catch (InvalidOperationException) { }
+            if (process.HasExited) return;
+            Process.Start("kill", process.Id.ToString()).WaitForExit();
+            process.WaitForExit(5000);
         }
 
         /// <summary>Ends every process whose command line names the folder, by its id.</summary>
