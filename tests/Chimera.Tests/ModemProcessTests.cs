@@ -42,6 +42,7 @@ namespace Chimera.Tests
             form?.Dispose();
             processes.ForEach(End);
             service.Stop();
+            Directory.Delete(dir, true);
         }
 
         void StartModem(string brand, params string[] extra) =>

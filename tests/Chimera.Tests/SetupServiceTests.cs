@@ -86,6 +86,7 @@ namespace Chimera.Tests
             {
                 EndProcessesIn(dir);
                 service.Stop();
+                Directory.Delete(dir, true);
             }
         }
 
