@@ -170,14 +170,14 @@ namespace ModemStandIn
             m = Regex.Match(cmd, @"^AT!GXAPP SETPARAMS (\d+)=(.*)$");
             if (m.Success)
             {
-                if (locked) return null;
-                genxParams[m.Groups[1].Value] = m.Groups[2].Value;
-                if (m.Groups[1].Value == "18") return Set(Ok, "apn", m.Groups[2].Value);
                 // 30 is the server, as "a.b.c.d.high.low" with the port's two bytes.
                 var server = Regex.Match(m.Groups[2].Value, @"^(.+)\.(\d+)\.(\d+)$");
-                if (m.Groups[1].Value == "30" && server.Success)
-                    return Set(Ok, "server", server.Groups[1].Value, "port", (int.Parse(server.Groups[2].Value) * 256 + int.Parse(server.Groups[3].Value)).ToString());
-                return Set(Ok);
+                var reply = m.Groups[1].Value == "18" ? Set(Ok, "apn", m.Groups[2].Value)
+                    : m.Groups[1].Value == "30" && server.Success
+                    ? Set(Ok, "server", server.Groups[1].Value, "port", (int.Parse(server.Groups[2].Value) * 256 + int.Parse(server.Groups[3].Value)).ToString())
+                    : Set(Ok);
+                if (reply != null) genxParams[m.Groups[1].Value] = m.Groups[2].Value;
+                return reply;
             }
             if (cmd == "AT!GXAPP RESETPAQ" || cmd == "AT!GXPOWERDOWN") return Set(Ok);
             if (cmd.StartsWith("AT!GXAPP GETFILE VIAFTP FILENAME "))

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -57,6 +58,10 @@ namespace Chimera.Tests
             Program.CHIMERA_SERVICE = $"http://127.0.0.1:{port}";
             return service;
         }
+
+        /// <summary>The one registration that the service wrote to its file.</summary>
+        public static Dictionary<string, object> Registration(string registrations) =>
+            new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllLines(registrations).Single());
 
         /// <summary>Links /dev/ttyUSB&lt;n&gt; to a pseudo-terminal whose other end runs the command.</summary>
         public static Process SerialPort(string port, string command)

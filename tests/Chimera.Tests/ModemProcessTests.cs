@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 using static Chimera.Tests.Harness;
@@ -83,7 +82,7 @@ namespace Chimera.Tests
             Run(string.Format(Link, brand));
 
             Assert.True(Status.Contains("Success!"), Status);
-            var registration = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllLines(Registrations).Single());
+            var registration = Registration(Registrations);
             Assert.Equal(Identity[identifier], registration["identifier"]);
             Assert.Equal(Identity["imei"], ((Dictionary<string, object>)registration["fields"])["IMEI"]);
             var config = File.ReadAllLines(ModemLog).Last(l => l.StartsWith("config:"));

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Web.Script.Serialization;
 using Xunit;
 using static Chimera.Tests.Harness;
 
@@ -28,7 +27,7 @@ namespace Chimera.Tests
             {
                 Assert.True(IdentifiedModem().confirm("ABC123", out var message), message);
 
-                var registration = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllLines(Path.Combine(dir, "registrations")).Single());
+                var registration = Registration(Path.Combine(dir, "registrations"));
                 Assert.Equal("4661000001", registration["identifier"]);
                 var fields = (Dictionary<string, object>)registration["fields"];
                 // The blank model is left out.
