@@ -60,13 +60,13 @@ namespace Chimera
                 IMSI = infoResp[4];
                 ICCID = infoResp[5];
 
-                // The raw value is in tenths. For example "125" becomes 12.5.
+                // The raw values (main, then battery) are in tenths. For example "125" becomes 12.5.
                 float p1; mainVoltage = float.TryParse(infoResp[6], out p1) ? (float) p1 / 10f : 0f;
-                float p2; batteryVoltage = float.TryParse(infoResp[6], out p2) ? (float) p2 / 10f : 0f;
+                float p2; batteryVoltage = float.TryParse(infoResp[7], out p2) ? (float) p2 / 10f : 0f;
 
-                sbyte p3; statusGPS = sbyte.TryParse(infoResp[7], out p3) ? p3 : (sbyte) 0;
-                sbyte p4; statusGSM = sbyte.TryParse(infoResp[8], out p4) ? p4 : (sbyte) 0;
-                sbyte p5; signalGSM = sbyte.TryParse(infoResp[9], out p5) ? p5 : (sbyte) 0;
+                sbyte p3; statusGPS = sbyte.TryParse(infoResp[8], out p3) ? p3 : (sbyte) 0;
+                sbyte p4; statusGSM = sbyte.TryParse(infoResp[9], out p4) ? p4 : (sbyte) 0;
+                sbyte p5; signalGSM = sbyte.TryParse(infoResp[10], out p5) ? p5 : (sbyte) 0;
 
                 // Keeps only the digits of field 15, and only when the reply has more than 15
                 // fields.

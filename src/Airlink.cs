@@ -9,7 +9,7 @@ namespace Chimera
         public Airlink() : base(ModemType.airlink) { }
 
         public override ushort port { get { return 40005; } }
-        public override string[] commands { get { return new[] { "ATI\r", "ATI1\r", "ATI3\r", "AT*NETPHONE?\r", "AT*DEVICEID?\r", "AT*NETIP??\r" }; } }
+        public override string[] commands { get { return new[] { "ATI\r", "ATI1\r", "ATI3\r", "AT*NETPHONE?\r", "AT*DEVICEID?\r", "AT*NETIP?\r" }; } }
         public override string identifier { get { return ESN ?? ""; } }
         public string IP { get; protected set; }
 

@@ -41,6 +41,7 @@ namespace Chimera
             if (registry != null)
             {
                 var reg = (string)registry.GetValue(null) ?? "";
+                registry.Close();
                 if (reg.Contains("\"")) reg = reg.Substring(reg.IndexOf("\"") + 1);
                 if (reg.Contains("\"")) reg = reg.Substring(0, reg.IndexOf("\""));
                 if (string.IsNullOrWhiteSpace(reg)) ex = new Exception("Utility has not yet been configured.");
@@ -129,6 +130,7 @@ namespace Chimera
                 }
                 else lblStatus.Text = "No update required!\nYou are already running the latest version.";
             }
+            response?.Close();
             _update = null;
             btnUpdate.Enabled = true;
         }
@@ -142,7 +144,7 @@ namespace Chimera
             {
                 try
                 {
-                    file = new FileInfo(_root + _exe.Substring(_exe.LastIndexOf('_') + 1));
+                    file = new FileInfo(_root + _exe.Substring(_exe.IndexOf('_', _exe.LastIndexOf('\\')) + 1));
                     if (file.Exists) file.Delete();
                     System.IO.File.Copy(_exe, file.FullName);
                     VistaSecurity.restartElevated("?cleanup=\"" + _exe + "\"", file.FullName);

@@ -100,20 +100,20 @@ namespace Chimera
 
             if (!string.IsNullOrWhiteSpace(apn)) APN = apn;
 
-            output.Invoke("Waiting for up to 5 minutes for the modem to finish downloading and applying the config...", 1);
+            output?.Invoke("Waiting for up to 5 minutes for the modem to finish downloading and applying the config...", 1);
             // downloading the file is not instantaneous and we don't know the result. we do know a successful network connection, so that is what we will use as the next milestone
             while (!_hasConfig)
             {
                 System.Threading.Thread.Sleep(5000);
                 // After a session is seen, it is not checked again.
                 if (!_hasDataSession && _checkSession(_getCmdResps("AT!GXDIAG MODEM"))) {
-                    output.Invoke("Data-session established...", 1);
+                    output?.Invoke("Data-session established...", 1);
                 }
 
                 // GX51 response:: AT!GXAPP DIAG PARAMS=500 => 00500=8
                 // GX53 response:: AT!GXAPP DIAG PARAMS=500 => 500=0
                 string configCheck = _getCmdResps("AT!GXAPP DIAG PARAMS=500")
-                    .FirstOrDefault(r => r?.StartsWith("500=") ?? false);
+                    .FirstOrDefault(r => r?.TrimStart('0').StartsWith("500=") ?? false);
                 // The config counts as loaded only when the text after "500=" parses as a number
                 // greater than zero.
                 if (!string.IsNullOrEmpty(configCheck))
@@ -123,7 +123,7 @@ namespace Chimera
                 // With a session, it throws and skips the power-down.
                 if (!_hasConfig && startTime.AddMinutes(5) < DateTime.Now) {
                     _configSuccess = false;
-                    output.Invoke("Waited 5 minutes, timeout and failure...", 1);
+                    output?.Invoke("Waited 5 minutes, timeout and failure...", 1);
                     if (!_hasDataSession) {
                         break;
                     }

@@ -62,6 +62,7 @@ namespace Chimera
             {
                 _addText("No COM ports detected!" + Environment.NewLine + "Please use another computer, or add a COM port then re-launch the utility.", 2);
                 btnDone.Text = "OK";
+                btnDone.Enabled = true;
             }
             if (cmbPorts.SelectedIndex == 0) _doitnow();
         }
@@ -112,7 +113,7 @@ namespace Chimera
 
         private void _processRegistration()
         {
-            btnDone.Enabled = cmbPorts.Enabled = btnRetry.Enabled = false;
+            Invoke(new Action(() => btnDone.Enabled = cmbPorts.Enabled = btnRetry.Enabled = false));
             bool flag = true;
             try
             {
@@ -179,8 +180,8 @@ namespace Chimera
                 _addText("!!!ERROR DURING CONFIG: DO NOT SHIP MODEM!!!");
                 _addText("EXCEPTION: " + ex.Message);
             }
-            cmbPorts.Enabled = btnRetry.Enabled = flag;
-            btnDone.Enabled = !flag;
+            Invoke(new Action(() => cmbPorts.Enabled = btnRetry.Enabled = flag));
+            Invoke(new Action(() => btnDone.Enabled = !flag));
             _task = null;
         }
 #endregion

@@ -69,8 +69,8 @@ namespace Chimera
                         .Split(new[] { '\r' })[0] // strips the OK response
                         .Trim();
 
-                    // ModelName is set only for these prefixes and stays null otherwise. configure
-                    // needs it.
+                    // ModelName is set only for these prefixes and stays null otherwise; configure
+                    // refuses a modem without it.
                     if (Firmware.StartsWith("GV500"))
                     {
                         ModelName = "GV500";
@@ -89,6 +89,7 @@ namespace Chimera
 
         public override bool configure(string serialPort, Dictionary<string, string> options, Action<string, int> output = null)
         {
+            if (ModelName == null) return false;
             List<string> cmds = new List<string>();
 
             // optional config
@@ -129,7 +130,7 @@ namespace Chimera
             // Queued after GTQSS so the reset runs once the new settings are written.
             cmds.Add(commandSend);
 
-            output.Invoke("Wait for the modem to finish downloading and applying the config before disconnecting...", 1);
+            output?.Invoke("Wait for the modem to finish downloading and applying the config before disconnecting...", 1);
             responses = sc.send(cmds);
 
             // A null reply array counts as failure.

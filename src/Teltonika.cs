@@ -82,7 +82,7 @@ namespace Chimera
                             + "2006:1";
             cmds.Add(commandSend);
 
-            output.Invoke("Wait for the modem to finish downloading and applying the config before disconnecting...", 1);
+            output?.Invoke("Wait for the modem to finish downloading and applying the config before disconnecting...", 1);
             responses = sc.send(createComCommands(cmds.ToArray()));
 
             // Success only needs every reply to be non-blank. The reply text is not checked.

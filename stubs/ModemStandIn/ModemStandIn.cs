@@ -101,7 +101,7 @@ namespace ModemStandIn
         {
             var query = new Dictionary<string, string> {
                 { "ATI", "model" }, { "ATI1", "firmware" }, { "ATI3", "imei" }, { "AT*NETPHONE?", "phone" },
-                { "AT*DEVICEID?", "esn" }, { "AT*NETIP??", "ip" },
+                { "AT*DEVICEID?", "esn" }, { "AT*NETIP?", "ip" },
             };
             if (query.TryGetValue(cmd, out var key)) return new[] { "", "", this[key], "", "OK" };
             var m = Regex.Match(cmd, @"^AT\*NET(APN|UID|PW)=(.*)$");
@@ -112,11 +112,12 @@ namespace ModemStandIn
             return null;
         }
 
-        // ATrack reads $INFO and $GPRS by comma position, and counts a reply with "$OK" as done.
+        // ATrack reads $INFO (main and battery voltage in tenths, GPS, GSM, signal) and $GPRS by comma
+        // position, and counts a reply with "$OK" as done.
         string[] ATrack(string cmd)
         {
             if (cmd == "AT$INFO=?")
-                return new[] { $"$INFO=1001,{this["model"]},{this["firmware"]},{this["imei"]},{this["imsi"]},{this["iccid"]},125,1,1,20,0,0,0,0,0,{this["phone"]}", "$OK" };
+                return new[] { $"$INFO=1001,{this["model"]},{this["firmware"]},{this["imei"]},{this["imsi"]},{this["iccid"]},125,41,2,1,20,0,0,0,0,{this["phone"]}", "$OK" };
             if (cmd == "AT$GPRS=?")
                 return new[] { $"$GPRS=1,\"{this["apn"]}\",\"{this["user"]}\",\"{this["pass"]}\",\"{this["server"]}\",{this["port"]}", "$OK" };
             var done = new[] { "$OK" };
@@ -157,7 +158,8 @@ namespace ModemStandIn
         }
 
         // GenX reads "LABEL: value" rows of its diagnostics. After GETFILE the config is loaded
-        // (parameter 500 above zero) and the data session is ONLINE.
+        // (parameter 500 above zero) and the data session is ONLINE. A GX51 model pads the parameter
+        // number of a DIAG PARAMS reply to five digits ("00500=8").
         string[] GenX(string cmd)
         {
             if (cmd == "AT!GXDIAG HARDWARE")
@@ -166,7 +168,7 @@ namespace ModemStandIn
                 return new[] { genxOnline ? "ONLINE,1,Carrier,-71,US" : "IDLE", $"ICCID: {this["iccid"]}", $"PhoneNo: {this["phone"]}",
                     $"PDP APN: {this["apn"]}", "", "OK" };
             var m = Regex.Match(cmd, @"^AT!GXAPP DIAG PARAMS=(\d+)$");
-            if (m.Success) return new[] { $"{m.Groups[1].Value}={(genxParams.TryGetValue(m.Groups[1].Value, out var v) ? v : "0")}", "", "OK" };
+            if (m.Success) return new[] { $"{(this["model"].StartsWith("GX51") ? m.Groups[1].Value.PadLeft(5, '0') : m.Groups[1].Value)}={(genxParams.TryGetValue(m.Groups[1].Value, out var v) ? v : "0")}", "", "OK" };
             m = Regex.Match(cmd, @"^AT!GXAPP SETPARAMS (\d+)=(.*)$");
             if (m.Success)
             {

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static Chimera.Tests.Harness;
@@ -24,6 +26,7 @@ namespace Chimera.Tests
 
         readonly string dir = TempFolder("modem");
         readonly List<Process> processes = new List<Process>();
+        readonly List<int> enabledThreads = new List<int>();
         readonly SetupService.SetupService service;
         ModemProcess form;
 
@@ -53,6 +56,8 @@ namespace Chimera.Tests
             var parts = link.Substring(link.IndexOf("://") + 3).Split(',');
             var options = parts[1].Substring(parts[1].IndexOf('?') + 1).Split('&').ToDictionary(s => s.Split('=')[0], s => s.Split('=')[1]);
             form = new ModemProcess((ModemType)Enum.Parse(typeof(ModemType), parts[0], true), parts[1].Substring(0, parts[1].IndexOf('?')), options);
+            foreach (var name in new[] { "btnDone", "btnRetry", "cmbPorts" })
+                Get<Control>(form, name).EnabledChanged += (s, e) => enabledThreads.Add(Thread.CurrentThread.ManagedThreadId);
             form.Show();
             Get<CheckBox>(form, "chkVerbose").Checked = verbose;
             Get<ComboBox>(form, "cmbPorts").SelectedItem = Port;
@@ -87,6 +92,52 @@ namespace Chimera.Tests
             Assert.Equal(Identity["imei"], ((Dictionary<string, object>)registration["fields"])["IMEI"]);
             var config = File.ReadAllLines(ModemLog).Last(l => l.StartsWith("config:"));
             Assert.Equal($"config: apn=link.apn {login} server={server} port={port}", config);
+            // The sequence runs on a pool thread; the buttons change on the window's.
+            Assert.NotEmpty(enabledThreads);
+            Assert.All(enabledThreads, id => Assert.Equal(Thread.CurrentThread.ManagedThreadId, id));
+        }
+
+        [Fact]
+        public void ATrackReadsEachInfoFieldFromItsOwnPlace()
+        {
+            StartModem("atrack");
+            Run(string.Format(Link, "atrack"));
+
+            var modem = (ATrack)typeof(ModemProcess).GetField("modem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Assert.Equal((12.5f, 4.1f, (sbyte)2, (sbyte)1, (sbyte)20), (modem.mainVoltage, modem.batteryVoltage, modem.statusGPS, modem.statusGSM, modem.signalGSM));
+        }
+
+        [Fact]
+        public void AGX51sZeroPaddedParameterCountsAsALoadedConfig()
+        {
+            StartModem("genx", "model=GX51");
+            Run(string.Format(Link, "genx"));
+
+            Assert.Contains("Success!", Status);
+        }
+
+        [Fact]
+        public void AQueclinkOfAnUnknownModelIsRefusedBeforeAnyCommand()
+        {
+            StartModem("queclink", "firmware=GV300R0101");
+            Run(string.Format(Link, "queclink"));
+
+            Assert.Contains("ERROR: Could not write configuration", Status);
+            Assert.DoesNotContain("< AT+GT", File.ReadAllText(ModemLog));
+        }
+
+        [Theory]
+        [InlineData(typeof(GenX))]
+        [InlineData(typeof(Queclink))]
+        [InlineData(typeof(Teltonika))]
+        public void ConfigureNeedsNoProgressCallback(Type type)
+        {
+            var modem = (Modem)Activator.CreateInstance(type);
+            StartModem(modem.kind.ToString());
+
+            Assert.True(modem.connect(Port) && modem.identify(Port));
+            Assert.True(modem.configure(Port, new Dictionary<string, string> { { "apn", "link.apn" } }));
+            Assert.StartsWith("config: apn=link.apn ", File.ReadAllLines(ModemLog).Last(l => l.StartsWith("config:")));
         }
 
         [Fact]
