@@ -64,17 +64,17 @@ namespace Chimera
                 btnDone.Text = "OK";
                 btnDone.Enabled = true;
             }
-            if (cmbPorts.SelectedIndex == 0) _doitnow();
+            if (cmbPorts.SelectedIndex == 0) _startRegistration();
         }
 
         private void cmbPorts_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if(cmbPorts.SelectedIndex > -1) _doitnow();
+            if(cmbPorts.SelectedIndex > -1) _startRegistration();
         }
 
         private void btnRetry_Click(object sender, EventArgs e)
         {
-            if (cmbPorts.SelectedIndex > -1) _doitnow();
+            if (cmbPorts.SelectedIndex > -1) _startRegistration();
         }
 
         private void btnDone_Click(object sender, EventArgs e)
@@ -83,13 +83,13 @@ namespace Chimera
         }
 
 #region methods
-        public static void _addText(string txt, int numerOfNewlines = 2)
+        public static void _addText(string txt, int numberOfNewlines = 2)
         {
             // Scrolling the box from the sequence's thread can wait forever under Mono on an X event that the window's thread takes.
-            if (txtStatus.InvokeRequired) { txtStatus.Invoke(new Action(() => _addText(txt, numerOfNewlines))); return; }
+            if (txtStatus.InvokeRequired) { txtStatus.Invoke(new Action(() => _addText(txt, numberOfNewlines))); return; }
             Debug.WriteLine(txt, "ModemProcess._addText");
             txtStatus.AppendText(txt);
-            while (numerOfNewlines-- > 0) txtStatus.AppendText(Environment.NewLine);
+            while (numberOfNewlines-- > 0) txtStatus.AppendText(Environment.NewLine);
             txtStatus.ScrollToCaret();
         }
 
@@ -106,7 +106,7 @@ namespace Chimera
             _addText("-----------------------", 2);
         }
 
-        private void _doitnow()
+        private void _startRegistration()
         {
             if (_task == null) _task = Task.Factory.StartNew(() => _processRegistration());
         }
@@ -114,20 +114,20 @@ namespace Chimera
         private void _processRegistration()
         {
             Invoke(new Action(() => btnDone.Enabled = cmbPorts.Enabled = btnRetry.Enabled = false));
-            bool flag = true;
+            bool failed = true;
             try
             {
                 var data = string.Empty;
                 var port = (string)cmbPorts.Items[cmbPorts.SelectedIndex];
                 _addText("Idenfitying modem on " + port + "...");
                 if(modem.connect(port) && chkVerbose.Checked) data = modem.sc.read();
-                flag = !modem.identify(port);
+                failed = !modem.identify(port);
                 if (chkVerbose.Checked) {
                     _addText("-----------------------", 1);
                     _addText(string.Join(Environment.NewLine + "\t", data.Split(new[] { '\n', '\r' }).Select(s => s.Trim()).Where(s => s.Length > 0)), 1);
                     _showATCommands();
                 }
-                if (flag)
+                if (failed)
                 {
                     _addText("ERROR: Could not communicate, or received incomplete information." + Environment.NewLine +
                         "Please check that the modem is powered on and the cables are secure." + Environment.NewLine +
@@ -141,9 +141,9 @@ namespace Chimera
                     {
                         _addText("Confirming registration of modem " + modem.identifier + "...");
                         _confirmed = modem.confirm(code, out message);
-                        flag = !_confirmed;
+                        failed = !_confirmed;
                     }
-                    if (flag)
+                    if (failed)
                     {
                         _addText("ERROR: Could not confirm modem with system." + Environment.NewLine +
                             "Please check that you are connected to the Internet." + Environment.NewLine +
@@ -153,9 +153,9 @@ namespace Chimera
                     else
                     {
                         _addText("Setting configuration data/location for modem " + modem.identifier + "...");
-                        flag = !modem.configure(port, options, (s, n) => _addText(s, n));
+                        failed = !modem.configure(port, options, (s, n) => _addText(s, n));
                         if (chkVerbose.Checked) _showATCommands();
-                        if (flag)
+                        if (failed)
                         {
                             _addText("ERROR: Could not write configuration, or force modem to get configuration from system." + Environment.NewLine +
                         "Please check that the modem is still powered on, and the correct APN was chosen." + Environment.NewLine +
@@ -169,19 +169,19 @@ namespace Chimera
                         else
                         {
                             _addText("Success!" + Environment.NewLine + "You can now disconnect the modem.");
-                            flag = false;
+                            failed = false;
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                flag = true;
+                failed = true;
                 _addText("!!!ERROR DURING CONFIG: DO NOT SHIP MODEM!!!");
                 _addText("EXCEPTION: " + ex.Message);
             }
-            Invoke(new Action(() => cmbPorts.Enabled = btnRetry.Enabled = flag));
-            Invoke(new Action(() => btnDone.Enabled = !flag));
+            Invoke(new Action(() => cmbPorts.Enabled = btnRetry.Enabled = failed));
+            Invoke(new Action(() => btnDone.Enabled = !failed));
             _task = null;
         }
 #endregion
