@@ -49,7 +49,7 @@ namespace Chimera
 #endif
 
             string param = (args.Length > 0 ? args[0] : "")?.TrimEnd('/');
-            string com = null;
+            string code = null;
 
             ModemType m = ModemType.undefined;
             Dictionary<string, string> opts = null;
@@ -61,9 +61,9 @@ namespace Chimera
             {
                 string[] args2 = param.Split(',');
                 if (!Enum.TryParse(args2[0], true, out m)) m = ModemType.unknown;
-                com = args2[1];
-                if (com.Contains("/")) com = com.Substring(0, com.IndexOf("/"));
-                if (com.Contains("?")) com = com.Substring(0, com.IndexOf("?"));
+                code = args2[1];
+                if (code.Contains("/")) code = code.Substring(0, code.IndexOf("/"));
+                if (code.Contains("?")) code = code.Substring(0, code.IndexOf("?"));
             }
 
             if (param.Contains("?")) // key-val options
@@ -82,7 +82,7 @@ namespace Chimera
                 case ModemType.genx:
                 case ModemType.queclink:
                 case ModemType.teltonika:
-                Application.Run(new ModemProcess(m, com, opts));
+                Application.Run(new ModemProcess(m, code, opts));
                     break;
 
                 default:
