@@ -13,7 +13,7 @@ namespace Chimera
         /// Sends the text, then each line of arrayText, to the progress display at level 2. A null
         /// array sends only the text.
         /// </summary>
-        public static void displaySomething(string text, string[] arrayText = null)
+        public static void displayProgress(string text, string[] arrayText = null)
         {
             ModemProcess._addText(text, 2);
             
@@ -44,7 +44,7 @@ namespace Chimera
         public sbyte signalGSM;
         public override bool identify(string serialPort)
         {
-            displaySomething("Identifying");
+            displayProgress("Identifying");
 
             try
             {
@@ -61,8 +61,8 @@ namespace Chimera
                 ICCID = infoResp[5];
 
                 // The raw values (main, then battery) are in tenths. For example "125" becomes 12.5.
-                float p1; mainVoltage = float.TryParse(infoResp[6], out p1) ? (float) p1 / 10f : 0f;
-                float p2; batteryVoltage = float.TryParse(infoResp[7], out p2) ? (float) p2 / 10f : 0f;
+                float p1; mainVoltage = float.TryParse(infoResp[6], out p1) ? p1 / 10f : 0f;
+                float p2; batteryVoltage = float.TryParse(infoResp[7], out p2) ? p2 / 10f : 0f;
 
                 sbyte p3; statusGPS = sbyte.TryParse(infoResp[8], out p3) ? p3 : (sbyte) 0;
                 sbyte p4; statusGSM = sbyte.TryParse(infoResp[9], out p4) ? p4 : (sbyte) 0;
@@ -78,11 +78,10 @@ namespace Chimera
                 APNUser = gprsResp[2].Trim(new char[] { '\"' });
                 APNPass = gprsResp[3].Trim(new char[] { '\"' });
             }
-            catch (Exception error)
+            catch (Exception)
             {
                 // A short reply throws here and leaves the remaining fields at their earlier
                 // values.
-                String errorM = error.Message;
             }
 
             // An IMEI of "0" also counts as not identified.
@@ -91,8 +90,8 @@ namespace Chimera
 
         public override bool configure(string serialPort, Dictionary<string, string> options, Action<string, int> output = null)
         {
-            displaySomething("Configuring " + DateTime.Now.ToString());
-            displaySomething("Restoring device to factory settings, and deleting messages and logs");
+            displayProgress("Configuring " + DateTime.Now.ToString());
+            displayProgress("Restoring device to factory settings, and deleting messages and logs");
             // AT$REST=<restore>[,<clear>]
             string commandSend = "AT$REST="
                 + Convert.ToByte("1110", 2) + ","
@@ -147,14 +146,14 @@ namespace Chimera
             commandSend = ATGPRS(
                 enable: true,
                 apn: apn, user: user, pass: pass,
-                hostPort: 40020,
+                hostPort: port,
                 socketType: 1, retry: 0, timeout: 10, keepAlive: 0, ack: true,
                 UDPLocalPort: 54088, PDPAuth: 0
             );
 
-            if (!commandAndConfirm(commandSend)) { return false; };
+            if (!commandAndConfirm(commandSend)) { return false; }
 
-            displaySomething("Configuring - FINISHED!! Please disconnect it from USB now.");
+            displayProgress("Configuring - FINISHED!! Please disconnect it from USB now.");
             return true;
         }
 
@@ -170,7 +169,7 @@ namespace Chimera
             {
                 responses = sc.send(command);
 
-                displaySomething(command, responses);
+                displayProgress(command, responses);
 
                 if (CountOKs(responses) > 0)
                 {
@@ -182,7 +181,7 @@ namespace Chimera
                 }
             }
 
-            displaySomething($"Configuring - FAILED - On command '{command}', after {maxAttempts} attempts");
+            displayProgress($"Configuring - FAILED - On command '{command}', after {maxAttempts} attempts");
             return false;
         }
 
@@ -196,7 +195,7 @@ namespace Chimera
 
         public override bool connect(string serialPort)
         {
-            displaySomething("Connecting 57600");
+            displayProgress("Connecting 57600");
             // Replaces any existing connection with one at 57600 baud and reports success without
             // opening it here.
             sc = new SerialConnection(serialPort, 57600, Parity.None, 1, 8);
