@@ -142,7 +142,7 @@ namespace Chimera
         {
             // Splits all replies into non-empty lines for prefix matching.
             return String.Join(Environment.NewLine, sc.send(cmds.ToArray()))
-            .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);;
+            .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private bool _checkSession(IEnumerable<string> rows)

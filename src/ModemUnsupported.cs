@@ -24,8 +24,8 @@ namespace Chimera
         {
             // Built at load rather than in the designer, because kind is only known once the
             // constructor has run.
-            this.lblStatus.Text = $"This utility does not currently support the \"{kind.ToString()}\" type of modem.\n" +
-                $"Please contact support and ask to have this modem added to the supported list.";
+            this.lblStatus.Text = $"This utility does not currently support the \"{kind}\" type of modem.\n" +
+                "Please contact support and ask to have this modem added to the supported list.";
         }
 
         private void btnDone_Click(object sender, EventArgs e)

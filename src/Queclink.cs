@@ -105,7 +105,7 @@ namespace Chimera
             // <Reset_OBDDevice>,<Check_OBD_Supported>,<Net_Opt_Flag>,<pwr>
 
             // set modem config
-            string commandSend = $"AT+GTQSS="
+            string commandSend = "AT+GTQSS="
                 + ModelName.ToLowerInvariant() + "," // model: gv50 | gv55
                 + apn + ","
                 + user + ","
@@ -123,7 +123,7 @@ namespace Chimera
             cmds.Add(commandSend);
 
             // reset, to apply changes
-            commandSend = $"AT+GTRTO="
+            commandSend = "AT+GTRTO="
                 + ModelName.ToLowerInvariant() + ","
                 + "4,,,,,0,"
                 + "FFFF$";

@@ -118,7 +118,7 @@ namespace Chimera
 
             // The port is closed after every batch, so each send call reopens it on first use.
             if (_port.IsOpen) _port.Close();
-            return buff.ToArray();
+            return buff;
         }
     }
 }

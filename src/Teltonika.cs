@@ -74,7 +74,7 @@ namespace Chimera
 
             // For example "setparam
             // 2001:apn;2002:user;2003:pass;2004:gateway.tracking.example;2005:40022;2006:1".
-            string commandSend = $"setparam 2001:" + apn + ";"
+            string commandSend = "setparam 2001:" + apn + ";"
                             + "2002:" + user + ";"
                             + "2003:" + pass + ";"
                             + "2004:" + "gateway.tracking.example" + ";"

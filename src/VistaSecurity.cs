@@ -40,7 +40,7 @@ namespace Chimera
             {
                 // Runas with shell execute raises the UAC prompt, and the new process gets the
                 // same arguments and working directory.
-                Process newProcess = Process.Start(processInfo);
+                Process.Start(processInfo);
             }
             catch (System.ComponentModel.Win32Exception) // ignore UAC fail
             {
