@@ -72,7 +72,7 @@ namespace Chimera
 
         private RegistryKey _getRegistryKey()
         {
-            try { return Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("ff\\shell\\open\\command"); }
+            try { return Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(Program.CHIMERA_PROTOCOL + "\\shell\\open\\command"); }
             catch { return null; }
         }
 
@@ -80,13 +80,13 @@ namespace Chimera
         {
             try
             {
-                var key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("ff");
+                var key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(Program.CHIMERA_PROTOCOL);
                 key.SetValue("URL Protocol", string.Empty);
-                key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("ff\\DefaultIcon");
+                key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(Program.CHIMERA_PROTOCOL + "\\DefaultIcon");
                 key.SetValue(null, "\"" + _exe + "\"");
-                Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("ff\\shell");
-                Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("ff\\shell\\open");
-                key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("ff\\shell\\open\\command");
+                Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(Program.CHIMERA_PROTOCOL + "\\shell");
+                Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(Program.CHIMERA_PROTOCOL + "\\shell\\open");
+                key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(Program.CHIMERA_PROTOCOL + "\\shell\\open\\command");
                 key.SetValue(null, "\"" + _exe + "\"\"%1\"");
                 return null;
             }
